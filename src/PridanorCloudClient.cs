@@ -322,8 +322,8 @@ internal sealed class PridanorCloudClient
         }
         Add(Copy("pridanor  /  ACCOUNT", 11, green)); Add(Copy("Your account. Your PC.", 25, white)); Add(Copy("Connect your Pridanor account to unlock the features included in your subscription.", 10, muted));
         Add(Copy("Email address", 10, white));
-        var email = new TextBox { PlaceholderText = "you@example.com", BorderStyle = BorderStyle.FixedSingle, BackColor = Color.FromArgb(25, 33, 28), ForeColor = white, Font = new("Segoe UI", 12), AccessibleName = "Email address" }; Add(email);
-        Add(Copy("Password", 10, white)); var password = new TextBox { PlaceholderText = "Your Pridanor password", UseSystemPasswordChar = true, BorderStyle = BorderStyle.FixedSingle, BackColor = email.BackColor, ForeColor = white, Font = email.Font, AccessibleName = "Password" }; Add(password);
+        var email = new TextBox { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.FromArgb(25, 33, 28), ForeColor = white, Font = new("Segoe UI", 12), AccessibleName = "Email address" }; Add(email);
+        Add(Copy("Password", 10, white)); var password = new TextBox { UseSystemPasswordChar = true, BorderStyle = BorderStyle.FixedSingle, BackColor = email.BackColor, ForeColor = white, Font = email.Font, AccessibleName = "Password" }; Add(password);
         var show = new CheckBox { Text = "Show password", AutoSize = true, ForeColor = muted }; show.CheckedChanged += (_, _) => password.UseSystemPasswordChar = !show.Checked; Add(show);
         var signup = new LinkLabel { Text = "New here or need a password? Open your account", AutoSize = true, LinkColor = green, ActiveLinkColor = white, VisitedLinkColor = green }; signup.LinkClicked += (_, _) => Process.Start(new ProcessStartInfo("https://account.assistant-cloud.example/account.html") { UseShellExecute = true }); Add(signup);
         var consent = new CheckBox { Text = "Allow cloud AI to process my questions and relevant PC evidence when I ask for help.", AutoSize = true, MaximumSize = new(410, 0), ForeColor = muted }; Add(consent);

@@ -359,4 +359,19 @@ namespace SelleLia
         public string Confidence { get; set; } = "LEARNING";
         public string Answer { get; set; } = "";
     }
+
+    /// <summary>
+    /// The outcome of comparing an incident window with its focused baseline. Comparable stays false,
+    /// and only Boundaries are filled, while there are too few samples to compare.
+    /// </summary>
+    internal sealed class PridanorIncidentCorrelationResult
+    {
+        public bool Comparable { get; set; }
+        public string Confidence { get; set; } = "INSUFFICIENT";
+        public int BaselineSamples { get; set; }
+        public int IncidentSamples { get; set; }
+        public List<string> Changes { get; } = new List<string>();
+        public List<string> Boundaries { get; } = new List<string>();
+        public string StrongestLead { get; set; } = "";
+    }
 }

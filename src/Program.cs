@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using ScreenRecorderLib;
 
 namespace SelleLia {
 internal partial class MainForm : Form {
@@ -30,5 +29,16 @@ internal partial class MainForm : Form {
     private struct ProcessInformation { public IntPtr Process, Thread; public uint ProcessId, ThreadId; }
     private struct ProcessIoCounters { public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount; }
     private struct DataBlob { public int Size; public IntPtr Data; }
+}
+}
+
+namespace SelleLia {
+internal static class Program {
+    [STAThread]
+    private static void Main() {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
 }
 }
