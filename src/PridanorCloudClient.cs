@@ -12,8 +12,8 @@ namespace SelleLia;
 internal sealed class PridanorCloudClient
 {
     public static readonly PridanorCloudClient Instance = new();
-    public const string Gateway = "https://api.assistant-cloud.example";
-    const string Auth = "https://auth.assistant-cloud.example/auth/v1";
+    public static readonly string Gateway = PridanorSettings.Read("PRIDANOR_CLOUD_GATEWAY", "https://api.assistant-cloud.example");
+    static readonly string Auth = PridanorSettings.Read("PRIDANOR_CLOUD_AUTH", "https://auth.assistant-cloud.example/auth/v1");
     const string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
     readonly object gate = new();
     readonly HttpClient http;

@@ -35,7 +35,7 @@ internal sealed class PridanorMobileRelayClient : IDisposable
     private string RelayUrlPath => Path.Combine(dataDirectory, "mobile-relay-url.txt");
     private string PrivateTokenPath => Path.Combine(dataDirectory, "mobile-bridge-token.txt");
     public string DeviceId => LoadOrCreate(DeviceIdPath, () => Guid.NewGuid().ToString("D"));
-    public string RelayUrl => "https://pridanor-device-relay.example";
+    public string RelayUrl => PridanorSettings.Read("PRIDANOR_RELAY_URL", "https://pridanor-device-relay.example");
 
     public void Start()
     {
