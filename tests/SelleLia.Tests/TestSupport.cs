@@ -4,6 +4,15 @@ namespace SelleLia.Tests;
 
 internal static class TestSupport
 {
+    /// <summary>
+    /// Runs before any test: the program's data directory (LocalApplicationData, which Mono takes
+    /// from XDG_DATA_HOME) goes to a fresh temporary folder, so tests never touch a user's data.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void IsolateDataDirectory() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDirectory());
+
+    public static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
     public static string TempDirectory()
     {
         var path = Path.Combine(Path.GetTempPath(), "sellelia-tests", Guid.NewGuid().ToString("N"));

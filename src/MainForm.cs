@@ -1,0 +1,81 @@
+using System.Text.Json;
+
+namespace SelleLia;
+
+/// <summary>
+/// The hidden tray host: it starts every part of the program, owns the tray icon and its menu, and
+/// disposes what it started on Exit.
+/// </summary>
+internal partial class MainForm
+{
+    public const int BridgePort = 17870;
+    private readonly CaptureManager capture = new();
+    private readonly PridanorProcessNetworkMonitor networkMonitor = new();
+    private readonly PridanorPublicMobileBridge mobile;
+    private readonly PridanorDesktopBridge bridge;
+    private readonly NotifyIcon tray;
+    private readonly ToolStripMenuItem phoneItem;
+    private PridanorDesktopWindow? window;
+
+    public MainForm()
+    {
+        ShowInTaskbar = false;
+        // The handle is made now so that listener threads can BeginInvoke onto this UI thread
+        // before the form would otherwise ever be shown.
+        CreateHandle();
+        mobile = new PridanorPublicMobileBridge(BridgePort, capture);
+        bridge = new PridanorDesktopBridge(BridgePort, mobile, () => BeginInvoke(new Action(ShowAccount)));
+        bridge.Start();
+        networkMonitor.Start();
+        mobile.Restore();
+
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("Open selleLia", null, (_, _) => ShowWindow());
+        menu.Items.Add("Cloud account", null, (_, _) => ShowAccount());
+        phoneItem = new ToolStripMenuItem("Phone connection") { Checked = MobileEnabled() };
+        phoneItem.Click += (_, _) => { mobile.SetEnabled(!phoneItem.Checked); phoneItem.Checked = MobileEnabled(); };
+        menu.Items.Add(phoneItem);
+        menu.Items.Add(new ToolStripSeparator());
+        menu.Items.Add("Exit", null, (_, _) => ExitProgram());
+        // The tray menu is also opened from the page, so it is refreshed before each showing.
+        menu.Opening += (_, _) => phoneItem.Checked = MobileEnabled();
+        tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "selleLia", ContextMenuStrip = menu, Visible = true };
+        tray.DoubleClick += (_, _) => ShowWindow();
+        ShowWindow();
+    }
+
+    // The form itself is only the tray host and never appears.
+    protected override void SetVisibleCore(bool value) => base.SetVisibleCore(false);
+
+    private bool MobileEnabled()
+    {
+        using var status = JsonDocument.Parse(mobile.StatusJson());
+        return !status.RootElement.TryGetProperty("enabled", out var enabled) || enabled.ValueKind != JsonValueKind.False;
+    }
+
+    private PridanorDesktopWindow ShowWindow()
+    {
+        if (window == null || window.IsDisposed) window = new PridanorDesktopWindow("http://127.0.0.1:" + BridgePort + "/");
+        window.Show();
+        if (window.WindowState == FormWindowState.Minimized) window.WindowState = FormWindowState.Normal;
+        window.Activate();
+        return window;
+    }
+
+    private void ShowAccount()
+    {
+        PridanorCloudClient.ShowAccount();
+        ShowWindow().OpenAccount();
+    }
+
+    private void ExitProgram()
+    {
+        tray.Visible = false;
+        window?.Close();
+        bridge.Dispose();
+        mobile.Dispose();
+        networkMonitor.Dispose();
+        tray.Dispose();
+        Application.Exit();
+    }
+}
