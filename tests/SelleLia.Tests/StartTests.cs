@@ -18,7 +18,7 @@ public class StartTests
         Assert.Contains("<section id=\"account\">", page);
         Assert.Equal(PridanorReleaseCheck.Status(), await http.GetStringAsync(bridge.Endpoint + "/api/release"));
         Assert.StartsWith("{\"signedIn\":false,", await http.GetStringAsync(bridge.Endpoint + "/api/account"));
-        Assert.Contains("\"status\":\"NOT_STARTED\"", await http.GetStringAsync(bridge.Endpoint + "/api/controller"));
+        Assert.Contains("\"measurementSource\":\"Windows XInput state observations\"", await http.GetStringAsync(bridge.Endpoint + "/api/controller"));
         Assert.Equal(mobile.StatusJson(), await http.GetStringAsync(bridge.Endpoint + "/api/mobile"));
         Assert.Contains("\"enabled\":false", mobile.StatusJson());
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(bridge.Endpoint + "/api/mobile/qr")).StatusCode);
