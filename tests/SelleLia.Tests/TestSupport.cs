@@ -4,12 +4,23 @@ namespace SelleLia.Tests;
 
 internal static class TestSupport
 {
+    public const int RelayPort = 18091;
+
     /// <summary>
     /// Runs before any test: the program's data directory (LocalApplicationData, which Mono takes
-    /// from XDG_DATA_HOME) goes to a fresh temporary folder, so tests never touch a user's data.
+    /// from XDG_DATA_HOME) goes to a fresh temporary folder, so tests never touch a user's data, and
+    /// every address setting points at this machine before any class reads it.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void IsolateDataDirectory() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDirectory());
+    internal static void IsolateDataDirectory()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDirectory());
+        Environment.SetEnvironmentVariable("PRIDANOR_CLOUD_GATEWAY", "http://127.0.0.1:18090");
+        Environment.SetEnvironmentVariable("PRIDANOR_CLOUD_AUTH", "http://127.0.0.1:18090/auth/v1");
+        Environment.SetEnvironmentVariable("PRIDANOR_RELAY_URL", "http://127.0.0.1:" + RelayPort);
+        Environment.SetEnvironmentVariable("PRIDANOR_GATEWAY_PROBE", "127.0.0.1");
+        Environment.SetEnvironmentVariable("PRIDANOR_INTERNET_PROBE", "127.0.0.1");
+    }
 
     public static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
