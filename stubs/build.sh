@@ -4,3 +4,4 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 gcc -shared -fPIC -O2 -o native/libxinput1_4.so native/xinput1_4.c -lm
+gcc -shared -fPIC -O2 -o native/libuser32.so native/user32.c

@@ -5,6 +5,8 @@ namespace SelleLia.Tests;
 internal static class TestSupport
 {
     public const int RelayPort = 18091;
+    /// <summary>Where the stand-ins of stubs/ read the files that a test writes for them.</summary>
+    public static readonly string StubData = TempDirectory();
 
     /// <summary>
     /// Runs before any test: the program's data directory (LocalApplicationData, which Mono takes
@@ -15,6 +17,7 @@ internal static class TestSupport
     internal static void IsolateDataDirectory()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDirectory());
+        Environment.SetEnvironmentVariable("SELLELIA_STUB_DATA", StubData);
         Environment.SetEnvironmentVariable("PRIDANOR_CLOUD_GATEWAY", "http://127.0.0.1:18090");
         Environment.SetEnvironmentVariable("PRIDANOR_CLOUD_AUTH", "http://127.0.0.1:18090/auth/v1");
         Environment.SetEnvironmentVariable("PRIDANOR_RELAY_URL", "http://127.0.0.1:" + RelayPort);
