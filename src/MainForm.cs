@@ -11,6 +11,7 @@ internal partial class MainForm
     public const int BridgePort = 17870;
     private readonly CaptureManager capture = new();
     private readonly PridanorProcessNetworkMonitor networkMonitor = new();
+    private readonly PridanorTelemetryMonitor telemetry;
     private readonly PridanorPublicMobileBridge mobile;
     private readonly PridanorDesktopBridge bridge;
     private readonly NotifyIcon tray;
@@ -23,10 +24,13 @@ internal partial class MainForm
         // The handle is made now so that listener threads can BeginInvoke onto this UI thread
         // before the form would otherwise ever be shown.
         CreateHandle();
+        telemetry = new PridanorTelemetryMonitor(networkMonitor);
         mobile = new PridanorPublicMobileBridge(BridgePort, capture);
-        bridge = new PridanorDesktopBridge(BridgePort, mobile, () => BeginInvoke(new Action(ShowAccount)));
+        var assistant = new PridanorAssistant(telemetry.Snapshot, telemetry.LagSnapshot, telemetry.IncidentsJson);
+        bridge = new PridanorDesktopBridge(BridgePort, mobile, telemetry, assistant, () => BeginInvoke(new Action(ShowAccount)));
         bridge.Start();
         networkMonitor.Start();
+        telemetry.Start();
         mobile.Restore();
 
         var menu = new ContextMenuStrip();
@@ -74,6 +78,7 @@ internal partial class MainForm
         window?.Close();
         bridge.Dispose();
         mobile.Dispose();
+        telemetry.Dispose();
         networkMonitor.Dispose();
         tray.Dispose();
         Application.Exit();

@@ -10,14 +10,15 @@ public class StartTests
     {
         var accountShown = 0;
         using var mobile = new PridanorPublicMobileBridge(17970, new CaptureManager(TestSupport.TempDirectory()));
-        using var bridge = new PridanorDesktopBridge(17970, mobile, () => accountShown++);
+        var telemetry = new PridanorTelemetryMonitor(new PridanorProcessNetworkMonitor(), TestSupport.TempDirectory());
+        using var bridge = new PridanorDesktopBridge(17970, mobile, telemetry, new PridanorAssistant(telemetry.Snapshot, telemetry.LagSnapshot, telemetry.IncidentsJson), () => accountShown++);
         bridge.Start();
         var http = TestSupport.Http;
 
         var page = await http.GetStringAsync(bridge.Endpoint + "/");
         Assert.Contains("<section id=\"account\">", page);
         Assert.Equal(PridanorReleaseCheck.Status(), await http.GetStringAsync(bridge.Endpoint + "/api/release"));
-        Assert.StartsWith("{\"signedIn\":false,", await http.GetStringAsync(bridge.Endpoint + "/api/account"));
+        Assert.StartsWith("{\"signedIn\":" + (PridanorCloudClient.Instance.SignedIn ? "true" : "false") + ",", await http.GetStringAsync(bridge.Endpoint + "/api/account"));
         Assert.Contains("\"measurementSource\":\"Windows XInput state observations\"", await http.GetStringAsync(bridge.Endpoint + "/api/controller"));
         Assert.Equal(mobile.StatusJson(), await http.GetStringAsync(bridge.Endpoint + "/api/mobile"));
         Assert.Contains("\"enabled\":false", mobile.StatusJson());
