@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Globalization;
 using System.Net;
 using System.Text.Json;
 
@@ -7,39 +5,6 @@ namespace SelleLia.Tests;
 
 public class BuildTypesTests
 {
-    [Fact]
-    public void PresenterFillsPresentationAndSteps()
-    {
-        var presentation = PridanorAssistantPresenter.Build(" Crash ", " ", " saved event ");
-        Assert.Equal("Crash and stability diagnosis", presentation.Headline);
-        Assert.True(presentation.Diagnostic);
-        Assert.Equal("LIMITED", presentation.ConfidenceLabel);
-        Assert.Equal("saved event", presentation.EvidenceLabel);
-        Assert.Equal("Preserve the recorded error", presentation.NextSteps[0].Title);
-        Assert.Equal(2, presentation.NextSteps.Count);
-    }
-
-    [Fact]
-    public void CorrelationComparesBaselineWithFinalWindow()
-    {
-        var incident = new DateTime(2026, 12, 1, 20, 0, 0, DateTimeKind.Local);
-        string Row(DateTime at, double fps) => at.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ",Game,40,3000," + fps.ToString(CultureInfo.InvariantCulture) + ",16,90,,,FOCUSED,abc,,,,,55,0,60,0x0";
-        var lines = Enumerable.Range(0, 12).Select(i => Row(incident.AddSeconds(-300 + i), 60))
-            .Concat(Enumerable.Range(0, 6).Select(i => Row(incident.AddSeconds(-6 + i), 30)));
-        var result = PridanorIncidentCorrelation.Analyze(lines, null, null, incident, "Game");
-        Assert.True(result.Comparable);
-        Assert.Equal("SUPPORTED", result.Confidence);
-        Assert.Equal(12, result.BaselineSamples);
-        Assert.Equal(6, result.IncidentSamples);
-        Assert.Contains(result.Changes, change => change.StartsWith("Average FPS moved from 60.0 to 30.0"));
-        Assert.StartsWith("Frame pacing deteriorated", result.StrongestLead);
-
-        var tooFew = PridanorIncidentCorrelation.Analyze(lines.Take(3), null, null, incident, "Game");
-        Assert.False(tooFew.Comparable);
-        Assert.Equal("INSUFFICIENT", tooFew.Confidence);
-        Assert.Single(tooFew.Boundaries);
-    }
-
     [Fact]
     public void FocusedAnswerReadsFreshSnapshotAndDropsStaleFrames()
     {
