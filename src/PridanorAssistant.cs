@@ -79,7 +79,9 @@ internal sealed class PridanorAssistant
                 case "unsafe-action":
                     live.Normalize();
                     var assessment = PridanorPcEvidenceReasoner.Assess(live.ToEvidenceCase(intent, question));
-                    if (assessment.Applicable) { answer = PridanorFocusedAnswer.Assessment(assessment); confidence = assessment.Confidence; }
+                    // An unsafe request is answered by the reasoner only when it declines it.
+                    if (assessment.Applicable && (intent != "unsafe-action" || assessment.Confidence == "DECLINED"))
+                    { answer = PridanorFocusedAnswer.Assessment(assessment); confidence = assessment.Confidence; }
                     else if (intent == "unsafe-action") answer = Refusal(intent);
                     break;
                 case "specialist-limit":

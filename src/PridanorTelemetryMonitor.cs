@@ -65,7 +65,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
     // Frame state, shared between the PresentMon reader and the sampler under gate.
     private string game = "NONE";
     private int gameProcessId;
-    private long lastFrameAt = long.MinValue;
+    private long lastFrameAt;
     private readonly List<double> secondFrames = new();
     private PridanorPerformanceIncidentDetector? detector;
 
@@ -222,7 +222,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         lock (gate)
         {
             // A game that has not presented for 2 seconds is no longer active.
-            var presenting = clock.ElapsedMilliseconds - lastFrameAt <= 2000;
+            var presenting = detector != null && clock.ElapsedMilliseconds - lastFrameAt <= 2000;
             activeGame = presenting ? game : "NONE";
             processId = gameProcessId;
             focus = !presenting ? "NO ACTIVE GAME" : foreground == processId ? "FOCUSED" : "UNFOCUSED";
@@ -343,11 +343,13 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         }
         lock (gate)
         {
+            // The configuration fingerprint covers the GPU name and driver, so it is made again
+            // only when either changes.
+            if (reading.Item1 != gpuReading.Item1 || reading.Item2 != gpuReading.Item2) fingerprint = "";
             gpuReading = reading;
             gpuLimitMask = mask;
             gpuLimit = PridanorGpuLimitReasons.Decode(mask);
             lastGpuSample = now;
-            fingerprint = "";
         }
     }
 

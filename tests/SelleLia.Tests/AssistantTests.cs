@@ -77,6 +77,8 @@ public class AssistantTests
         Assert.Equal("DECLINED", declined.GetProperty("presentation").GetProperty("confidenceLabel").GetString());
         // Not a phrase that the reasoner declines itself: the assistant's own refusal, still local.
         Assert.StartsWith("selleLia won't make broad destructive changes", Answer(Ask("wipe every file automatically")));
+        // The reasoner finds something else to say here (a PSU question), but it does not decline it.
+        Assert.StartsWith("selleLia won't make broad destructive changes", Answer(Ask("remove every psu driver automatically")));
         Assert.StartsWith("This needs a qualified professional", Answer(Ask("write my dissertation")));
     }
 

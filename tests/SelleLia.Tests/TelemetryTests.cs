@@ -33,12 +33,16 @@ public class TelemetryTests
             frames.Add("Game.exe,4242," + ms.ToString(CultureInfo.InvariantCulture));
             t += ms;
         }
-        File.WriteAllText(Path.Combine(TestSupport.StubData, "foreground.txt"), "4242");
         File.WriteAllText(Path.Combine(TestSupport.StubData, "gpu.txt"), "Stand-in GPU, 560.94, 71, 63, 0x0000000000000000, 4000, 8000\n");
-        File.WriteAllLines(Path.Combine(TestSupport.StubData, "frames.csv"), frames);
+        File.WriteAllText(Path.Combine(TestSupport.StubData, "foreground.txt"), "");
 
         using var monitor = new PridanorTelemetryMonitor(new PridanorProcessNetworkMonitor(), data);
         monitor.Start();
+        // Nothing has presented yet, and the desktop has the focus.
+        await Task.Delay(1500);
+        Assert.Equal("NO ACTIVE GAME", monitor.Snapshot().FocusState);
+        File.WriteAllText(Path.Combine(TestSupport.StubData, "foreground.txt"), "4242");
+        File.WriteAllLines(Path.Combine(TestSupport.StubData, "frames.csv"), frames);
         var live = await Eventually(monitor.Snapshot, s => s.Fps.HasValue, 15);
         Assert.Equal("Game", live.ActiveGame);
         Assert.Equal("FOCUSED", live.FocusState);
