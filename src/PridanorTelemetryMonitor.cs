@@ -131,6 +131,10 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
 
     private static string Number(double? value) => value is double v ? v.ToString("0.#", CultureInfo.InvariantCulture) : "";
 
+    // System.Text.Json on .NET Framework writes a double with all its digits (0.1 as
+    // 0.10000000000000001), so rounded figures are handed to it as decimals.
+    private static decimal Round(double value, int digits = 1) => Math.Round((decimal)value, digits);
+
     // ---- Frames ----
 
     private void ReadFrames()
@@ -265,7 +269,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             if (activeGame != "NONE")
             {
                 history.Enqueue(new { at = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), game = activeGame, driver = snapshot.GpuDriver,
-                    fps = Math.Round(snapshot.Fps ?? 0, 1), frame = Math.Round(snapshot.FrameTimeMs ?? 0, 2), stutter = metrics?.StutterCount ?? 0 });
+                    fps = Round(snapshot.Fps ?? 0), frame = Round(snapshot.FrameTimeMs ?? 0, 2), stutter = metrics?.StutterCount ?? 0 });
                 while (history.Count > HistoryRows) history.Dequeue();
             }
         }
@@ -529,15 +533,15 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                 ["kind"] = incident.Kind.ToString(),
                 ["measurement"] = new JsonObject
                 {
-                    ["baselineFps"] = Math.Round(incident.BaselineFps, 1),
-                    ["currentFps"] = Math.Round(incident.CurrentFps, 1),
-                    ["frameTimeMs"] = Math.Round(incident.FrameTimeMs, 1),
+                    ["baselineFps"] = Round(incident.BaselineFps),
+                    ["currentFps"] = Round(incident.CurrentFps),
+                    ["frameTimeMs"] = Round(incident.FrameTimeMs),
                     ["durationMs"] = incident.DurationMilliseconds
                 }
             };
             // Each reading is written only when it was measured, so a missing sensor is never
             // read back as a zero.
-            void Add(string name, double? value) { if (value is double v) item[name] = Math.Round(v, 1); }
+            void Add(string name, double? value) { if (value is double v) item[name] = Round(v); }
             void Flag(string name, bool? value) { if (value is bool b) item[name] = b; }
             Add("cpuPercent", s.CpuPercent); Add("gpuPercent", s.GpuPercent); Add("ramPercent", s.RamPercent); Add("gpuTemperatureC", s.GpuTemperatureC);
             Flag("gpuThermalLimit", limit.ThermalActive); Flag("gpuPowerLimit", limit.PowerCapActive); Flag("gpuPowerBrake", limit.PowerBrakeActive);
@@ -589,7 +593,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                 gameName = s.ActiveGame, focusState = s.FocusState, cpu = Percent(s.CpuPercent), gpuLoad = Percent(s.GpuPercent), memory = Percent(s.RamPercent),
                 fps = Text(s.Fps), low = Text(s.OnePercentLow), frametime = Text(s.FrameTimeMs), stutter = Text(s.StutterRatePercent),
                 gpu = s.GpuName.Length > 0 ? s.GpuName : "Unavailable", gpuDriver = s.GpuDriver.Length > 0 ? s.GpuDriver : "Unavailable",
-                networkAdapter = adapterName, networkStatus = adapterStatus, networkDownMbps = Math.Round(downMbps, 2), networkUpMbps = Math.Round(upMbps, 2)
+                networkAdapter = adapterName, networkStatus = adapterStatus, networkDownMbps = Round(downMbps, 2), networkUpMbps = Round(upMbps, 2)
             });
     }
 
@@ -598,8 +602,8 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         lock (gate)
             return JsonSerializer.Serialize(new
             {
-                latencyMs = Math.Round(lag.InternetLatencyMs, 1), jitterMs = Math.Round(lag.InternetJitterMs, 1), packetLossPct = Math.Round(lag.InternetLossPct, 1),
-                gatewayLatencyMs = Math.Round(lag.GatewayLatencyMs, 1), gatewayJitterMs = Math.Round(lag.GatewayJitterMs, 1), gatewayLossPct = Math.Round(lag.GatewayLossPct, 1),
+                latencyMs = Round(lag.InternetLatencyMs), jitterMs = Round(lag.InternetJitterMs), packetLossPct = Round(lag.InternetLossPct),
+                gatewayLatencyMs = Round(lag.GatewayLatencyMs), gatewayJitterMs = Round(lag.GatewayJitterMs), gatewayLossPct = Round(lag.GatewayLossPct),
                 lagState = lag.State, lagCause = lag.Cause, lagRecommendation = lag.Recommendation, lagConfidence = lag.Confidence,
                 topProcess = topTrafficProcess, topProcessConfidence = topTrafficConfidence
             });
@@ -610,8 +614,8 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         lock (gate)
             return JsonSerializer.Serialize(new
             {
-                cpu = Math.Round(current.CpuPercent ?? 0, 1), ramTotalMb = Math.Round(ramTotalMb), ramUsedMb = Math.Round(ramUsedMb),
-                gpuTemperature = current.GpuTemperatureC ?? -1, topProcess = busiestProcess, topProcessCpu = Math.Round(busiestProcessCpu, 1)
+                cpu = Round(current.CpuPercent ?? 0), ramTotalMb = Math.Round(ramTotalMb), ramUsedMb = Math.Round(ramUsedMb),
+                gpuTemperature = Round(current.GpuTemperatureC ?? -1), topProcess = busiestProcess, topProcessCpu = Round(busiestProcessCpu)
             });
     }
 
