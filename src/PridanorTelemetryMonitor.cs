@@ -93,6 +93,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
     }
 
     private string IncidentsPath => Path.Combine(dataDirectory, "performance-incidents.json");
+    private DriveInfo DataDrive() => new(Path.GetPathRoot(Path.GetFullPath(dataDirectory))!);
 
     public void Start()
     {
@@ -310,7 +311,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
 
         try
         {
-            var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(dataDirectory))!);
+            var drive = DataDrive();
             snapshot.StorageFreePercent = 100.0 * drive.AvailableFreeSpace / drive.TotalSize;
         }
         catch { snapshot.StorageFreePercent = null; }
@@ -325,6 +326,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
     {
         (string, string, double?, double?, double?, bool?) reading = ("", "", null, null, null, null);
         var mask = "";
+        var limit = new PridanorGpuLimitState();
         try
         {
             using var process = Process.Start(new ProcessStartInfo("nvidia-smi",
@@ -338,7 +340,8 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                 static double? Parse(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : null;
                 double? used = Parse(parts[5]), total = Parse(parts[6]);
                 mask = parts[4];
-                reading = (parts[0], parts[1], Parse(parts[2]), Parse(parts[3]), total > 0 ? 100 * used / total : null, PridanorGpuLimitReasons.Decode(mask).ThermalActive);
+                limit = PridanorGpuLimitReasons.Decode(mask);
+                reading = (parts[0], parts[1], Parse(parts[2]), Parse(parts[3]), total > 0 ? 100 * used / total : null, limit.ThermalActive);
             }
         }
         catch
@@ -352,7 +355,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             if (reading.Item1 != gpuReading.Item1 || reading.Item2 != gpuReading.Item2) fingerprint = "";
             gpuReading = reading;
             gpuLimitMask = mask;
-            gpuLimit = PridanorGpuLimitReasons.Decode(mask);
+            gpuLimit = limit;
             lastGpuSample = now;
         }
     }
@@ -394,7 +397,9 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
 
     private void SampleNetwork(PridanorTelemetrySnapshot snapshot, DateTime now)
     {
-        var gatewayTarget = PridanorSettings.Read("PRIDANOR_GATEWAY_PROBE", DefaultGateway());
+        // The adapters are searched for the default gateway only when no setting names the target.
+        var gatewayTarget = PridanorSettings.Read("PRIDANOR_GATEWAY_PROBE", "");
+        if (gatewayTarget.Length == 0) gatewayTarget = DefaultGateway();
         var internetTarget = PridanorSettings.Read("PRIDANOR_INTERNET_PROBE", "www.msftconnecttest.com");
         var internet = Probe(internetTarget);
         var gateway = Probe(gatewayTarget);
@@ -631,9 +636,8 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         decimal? storageTotal = null, storageFree = null;
         try
         {
-            // Decimal keeps the rounded figures exact in the JSON.
-            var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(dataDirectory))!);
-            storageTotal = Math.Round(drive.TotalSize / 1_000_000_000m, 1); storageFree = Math.Round(drive.AvailableFreeSpace / 1_000_000_000m, 1);
+            var drive = DataDrive();
+            storageTotal = Round(drive.TotalSize / 1e9); storageFree = Round(drive.AvailableFreeSpace / 1e9);
         }
         catch { }
         var screen = Try(() => Screen.PrimaryScreen);
