@@ -17,6 +17,7 @@ internal partial class MainForm
     private readonly NotifyIcon tray;
     private readonly ToolStripMenuItem phoneItem;
     private PridanorDesktopWindow? window;
+    private bool exiting;
 
     public MainForm()
     {
@@ -69,11 +70,15 @@ internal partial class MainForm
     private void ShowAccount()
     {
         PridanorCloudClient.ShowAccount();
-        ShowWindow().OpenAccount();
+        // Exit from the tray also ends the dialog's own message loop, and only that one, so the exit
+        // is finished here once the dialog has returned, and no window is opened again.
+        if (exiting) Application.Exit();
+        else ShowWindow().OpenAccount();
     }
 
     private void ExitProgram()
     {
+        exiting = true;
         tray.Visible = false;
         window?.Close();
         bridge.Dispose();
