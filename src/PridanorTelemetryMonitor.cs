@@ -11,8 +11,8 @@ using Microsoft.VisualBasic.Devices;
 namespace SelleLia;
 
 /// <summary>
-/// A rolling window of one probe target's replies: latency is the mean reply time, jitter the mean
-/// change between consecutive replies, and loss the share of timeouts.
+/// A rolling window of one probe target's samples: loss is the share of timeouts, latency the mean
+/// reply time and jitter the mean change between consecutive replies.
 /// </summary>
 internal sealed class PridanorProbeWindow
 {
@@ -27,15 +27,18 @@ internal sealed class PridanorProbeWindow
 
     public int Samples => samples.Count;
     public int Replies => samples.Count(sample => sample.HasValue);
-    /// <summary>Five replies are needed before any figure is reported.</summary>
-    public bool Ready => Replies >= 5;
-    public double? LatencyMs => Ready ? samples.Where(s => s.HasValue).Average(s => s!.Value) : null;
+    /// <summary>
+    /// Five samples, replies or timeouts, are needed before any figure is reported, so a target that
+    /// never answers still reads as 100% loss.
+    /// </summary>
+    public bool Ready => Samples >= 5;
+    public double? LatencyMs => Ready && Replies > 0 ? samples.Where(s => s.HasValue).Average(s => s!.Value) : null;
     public double? LossPercent => Ready ? 100.0 * (Samples - Replies) / Samples : null;
     public double? JitterMs
     {
         get
         {
-            if (!Ready) return null;
+            if (!Ready || Replies < 2) return null;
             var replies = samples.Where(s => s.HasValue).Select(s => s!.Value).ToArray();
             return Enumerable.Range(1, replies.Length - 1).Average(i => Math.Abs(replies[i] - replies[i - 1]));
         }
@@ -53,6 +56,9 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
     private readonly PridanorProcessNetworkMonitor processNetwork;
     private readonly object gate = new();
     private readonly object incidentsGate = new();
+    // The three logs are appended and read back for an incident's correlation under this gate, since
+    // the two opens conflict on Windows.
+    private readonly object logsGate = new();
     private readonly Stopwatch clock = Stopwatch.StartNew();
     private readonly ForegroundFrameGate frameGate = new();
     private readonly PridanorProbeWindow internetProbe = new(), gatewayProbe = new();
@@ -82,9 +88,13 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
 
     private PerformanceCounter? cpuTotal, pageReads, diskLatency;
     private PerformanceCounter[] cpuCores = Array.Empty<PerformanceCounter>();
-    private long lastAdapterBytesIn = -1, lastAdapterBytesOut = -1;
+    private long lastAdapterBytesIn = -1, lastAdapterBytesOut = -1, lastAdapterAt;
+    private string lastAdapterId = "";
+    // That second's own probe readings for network.csv; the live figures keep the rolling windows.
+    private double? internetReply, internetChange, lastInternetReply, gatewayReply;
+    private bool probeTimedOut;
     private DateTime lastProcessSample = DateTime.MinValue, lastGpuSample = DateTime.MinValue;
-    private string fingerprint = "";
+    private string fingerprint = "", fingerprintSource = "";
 
     public PridanorTelemetryMonitor(PridanorProcessNetworkMonitor processNetwork, string? dataDirectory = null)
     {
@@ -136,8 +146,6 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
     // 0.10000000000000001), so rounded figures are handed to it as decimals.
     private static decimal Round(double value, int digits = 1) => Math.Round((decimal)value, digits);
 
-    // ---- Frames ----
-
     private void ReadFrames()
     {
         while (!stopping)
@@ -168,6 +176,8 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                     if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name.Substring(0, name.Length - 4);
                     OnFrame(name, id, milliseconds);
                 }
+                // The capture has ended, so frames after a restart are not joined to these.
+                lock (gate) detector?.MarkUnavailable();
                 try { if (!process.HasExited) process.Kill(); } catch { }
             }
             catch
@@ -203,8 +213,6 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         }
         if (incident != null) ThreadPool.QueueUserWorkItem(_ => RecordIncident(incident));
     }
-
-    // ---- Once a second ----
 
     private void SampleLoop()
     {
@@ -247,17 +255,17 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             snapshot.FramesSampledAtUtc = now;
         }
         SampleSystem(snapshot, activeGame == "NONE" ? 0 : processId, now);
-        SampleNetwork(snapshot, now);
+        var gateway = SampleNetwork(snapshot, now);
 
         var stutter = focus == "FOCUSED" ? snapshot.StutterRatePercent : null;
-        var (state, cause, recommendation) = LagState(internetProbe, gatewayProbe, stutter);
-        var confidence = !internetProbe.Ready || !gatewayProbe.Ready ? "LEARNING"
-            : Math.Min(internetProbe.Replies, gatewayProbe.Replies) < 20 ? "LIMITED" : "SUPPORTED";
+        var (state, cause, recommendation) = LagState(internetProbe, gateway, stutter);
+        var confidence = !internetProbe.Ready || gateway is { Ready: false } ? "LEARNING"
+            : Math.Min(internetProbe.Samples, gateway?.Samples ?? internetProbe.Samples) < 20 ? "LIMITED" : "SUPPORTED";
         var lagSnapshot = new PridanorLagSnapshot
         {
             ActiveGame = activeGame, State = state, Cause = cause, Recommendation = recommendation, Confidence = confidence,
             InternetLatencyMs = internetProbe.LatencyMs ?? -1, InternetJitterMs = internetProbe.JitterMs ?? -1, InternetLossPct = internetProbe.LossPercent ?? -1,
-            GatewayLatencyMs = gatewayProbe.LatencyMs ?? -1, GatewayJitterMs = gatewayProbe.JitterMs ?? -1, GatewayLossPct = gatewayProbe.LossPercent ?? -1,
+            GatewayLatencyMs = gateway?.LatencyMs ?? -1, GatewayJitterMs = gateway?.JitterMs ?? -1, GatewayLossPct = gateway?.LossPercent ?? -1,
             StutterRatePct = stutter ?? -1,
             Fps = snapshot.Fps is double fps ? Number(fps) : "N/A", OnePercentLow = snapshot.OnePercentLow is double low ? Number(low) : "N/A",
             Cpu = snapshot.CpuPercent is double cpu ? Number(cpu) + "%" : "N/A", Gpu = snapshot.GpuPercent is double gpu ? Number(gpu) + "%" : "N/A"
@@ -292,11 +300,17 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                     pageReads = new PerformanceCounter("Memory", "Page Reads/sec");
                     diskLatency = new PerformanceCounter("PhysicalDisk", "Avg. Disk sec/Transfer", "_Total");
                 }
+                // A rate counter's first value is always 0, so each is primed now and first read a
+                // second later; until then the readings stay unmeasured.
+                foreach (var counter in cpuCores.Append(cpuTotal).Append(pageReads).Append(diskLatency)) counter?.NextValue();
             }
-            snapshot.CpuPercent = cpuTotal.NextValue();
-            snapshot.HottestCpuThreadPercent = cpuCores.Length == 0 ? null : cpuCores.Max(core => core.NextValue());
-            hardPageReads = pageReads?.NextValue();
-            diskLatencyMs = diskLatency == null ? null : diskLatency.NextValue() * 1000;
+            else
+            {
+                snapshot.CpuPercent = cpuTotal.NextValue();
+                snapshot.HottestCpuThreadPercent = cpuCores.Length == 0 ? null : cpuCores.Max(core => core.NextValue());
+                hardPageReads = pageReads?.NextValue();
+                diskLatencyMs = diskLatency == null ? null : diskLatency.NextValue() * 1000;
+            }
         }
         catch { snapshot.CpuPercent = snapshot.HottestCpuThreadPercent = null; }
 
@@ -350,9 +364,6 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         }
         lock (gate)
         {
-            // The configuration fingerprint covers the GPU name and driver, so it is made again
-            // only when either changes.
-            if (reading.Item1 != gpuReading.Item1 || reading.Item2 != gpuReading.Item2) fingerprint = "";
             gpuReading = reading;
             gpuLimitMask = mask;
             gpuLimit = limit;
@@ -395,19 +406,27 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         busiestProcess = top; busiestProcessCpu = topPercent;
     }
 
-    private void SampleNetwork(PridanorTelemetrySnapshot snapshot, DateTime now)
+    /// <summary>Probes both targets and reads the adapter; returns the router's window, or null when there is no router to probe.</summary>
+    private PridanorProbeWindow? SampleNetwork(PridanorTelemetrySnapshot snapshot, DateTime now)
     {
         // The adapters are searched for the default gateway only when no setting names the target.
-        var gatewayTarget = PridanorSettings.Read("PRIDANOR_GATEWAY_PROBE", "");
-        if (gatewayTarget.Length == 0) gatewayTarget = DefaultGateway();
+        var gatewayTarget = PridanorSettings.Read("PRIDANOR_GATEWAY_PROBE", "") is { Length: > 0 } named ? named : DefaultGateway();
+        var gatewayWindow = gatewayTarget == null ? null : gatewayProbe;
         var internetTarget = PridanorSettings.Read("PRIDANOR_INTERNET_PROBE", "www.msftconnecttest.com");
         var internet = Probe(internetTarget);
-        var gateway = Probe(gatewayTarget);
-        internetProbe.Add(internet.Result);
-        gatewayProbe.Add(gateway.Result);
+        var gateway = gatewayTarget == null ? null : Probe(gatewayTarget);
+        internetReply = internet.Result;
+        internetChange = internetReply - lastInternetReply is double change ? Math.Abs(change) : null;
+        if (internetReply != null) lastInternetReply = internetReply;
+        gatewayReply = gateway?.Result;
+        // That second's loss counts a timeout of either probe, so a router that stops answering is
+        // logged as loss too.
+        probeTimedOut = internetReply == null || (gateway != null && gatewayReply == null);
+        internetProbe.Add(internetReply);
+        gatewayWindow?.Add(gatewayReply);
         snapshot.InternetLatencyMs = internetProbe.LatencyMs; snapshot.InternetJitterMs = internetProbe.JitterMs; snapshot.InternetLossPercent = internetProbe.LossPercent;
-        snapshot.GatewayLatencyMs = gatewayProbe.LatencyMs; snapshot.GatewayJitterMs = gatewayProbe.JitterMs; snapshot.GatewayLossPercent = gatewayProbe.LossPercent;
-        if (internetProbe.Ready || gatewayProbe.Ready) snapshot.NetworkSampledAtUtc = now;
+        snapshot.GatewayLatencyMs = gatewayWindow?.LatencyMs; snapshot.GatewayJitterMs = gatewayWindow?.JitterMs; snapshot.GatewayLossPercent = gatewayWindow?.LossPercent;
+        if (internetProbe.Ready || gatewayWindow?.Ready == true) snapshot.NetworkSampledAtUtc = now;
 
         try
         {
@@ -420,14 +439,20 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             if (adapter != null)
             {
                 var statistics = adapter.GetIPv4Statistics();
-                downMbps = lastAdapterBytesIn < 0 ? 0 : Math.Max(0, statistics.BytesReceived - lastAdapterBytesIn) * 8 / 1_000_000.0;
-                upMbps = lastAdapterBytesOut < 0 ? 0 : Math.Max(0, statistics.BytesSent - lastAdapterBytesOut) * 8 / 1_000_000.0;
-                lastAdapterBytesIn = statistics.BytesReceived; lastAdapterBytesOut = statistics.BytesSent;
+                // The byte change is over the seconds since the last reading, and another adapter
+                // starts afresh.
+                var at = clock.ElapsedMilliseconds;
+                var seconds = (at - lastAdapterAt) / 1000.0;
+                if (adapter.Id != lastAdapterId) lastAdapterBytesIn = lastAdapterBytesOut = -1;
+                downMbps = lastAdapterBytesIn < 0 || seconds <= 0 ? 0 : Math.Max(0, statistics.BytesReceived - lastAdapterBytesIn) * 8 / 1_000_000.0 / seconds;
+                upMbps = lastAdapterBytesOut < 0 || seconds <= 0 ? 0 : Math.Max(0, statistics.BytesSent - lastAdapterBytesOut) * 8 / 1_000_000.0 / seconds;
+                lastAdapterBytesIn = statistics.BytesReceived; lastAdapterBytesOut = statistics.BytesSent; lastAdapterAt = at; lastAdapterId = adapter.Id;
             }
         }
         catch { adapterName = adapterStatus = "Unavailable"; }
         topTrafficProcess = processNetwork.Status is "MEASURING" or "ADMIN REQUIRED" ? processNetwork.TopProcess(out topTrafficConfidence, out _, out _) : "UNAVAILABLE";
         if (topTrafficProcess == "UNAVAILABLE") topTrafficConfidence = "NONE";
+        return gatewayWindow;
     }
 
     private static Task<double?> Probe(string target) => Task.Run<double?>(() =>
@@ -441,26 +466,28 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         catch { return null; }
     });
 
-    private static string DefaultGateway()
+    /// <summary>The adapters' IPv4 default gateway, or null when there is none: then the router is not probed.</summary>
+    private static string? DefaultGateway()
     {
         try
         {
             return NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up)
                 .SelectMany(n => n.GetIPProperties().GatewayAddresses).Select(g => g.Address)
-                .First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToString();
+                .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.ToString();
         }
-        catch { return "127.0.0.1"; }
+        catch { return null; }
     }
 
     /// <summary>
     /// The lag state and its one-sentence cause and recommendation. The local link is judged first,
-    /// since an unsteady gateway also disturbs every probe beyond it.
+    /// since an unsteady gateway also disturbs every probe beyond it; with no gateway (null) the
+    /// Internet probe alone is judged.
     /// </summary>
-    internal static (string State, string Cause, string Recommendation) LagState(PridanorProbeWindow internet, PridanorProbeWindow gateway, double? focusedStutterRatePercent)
+    internal static (string State, string Cause, string Recommendation) LagState(PridanorProbeWindow internet, PridanorProbeWindow? gateway, double? focusedStutterRatePercent)
     {
-        if (!internet.Ready || !gateway.Ready)
+        if (!internet.Ready || gateway is { Ready: false })
             return ("LEARNING", "Pridanor is still collecting router and Internet probe replies.", "Keep Pridanor open for about 15 seconds, then check again.");
-        var local = gateway.LossPercent > 1 || gateway.JitterMs > 20;
+        var local = gateway?.LossPercent > 1 || gateway?.JitterMs > 20;
         var outside = !local && (internet.LossPercent > 1 || internet.JitterMs > 20 || internet.LatencyMs > 100);
         var stutter = focusedStutterRatePercent > 3;
         if ((local || outside) && stutter)
@@ -474,19 +501,20 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         return ("GOOD", "Router and Internet probes are steady and no frame stutter is measured.", "If the game still feels delayed, compare another server or region.");
     }
 
-    // ---- Logs ----
-
     private static string Field(string value) => (value ?? "").Replace(',', ' ').Replace('\r', ' ').Replace('\n', ' ');
 
+    // The fingerprint is made again only when the GPU name, the driver or the display mode changes.
     private string Fingerprint()
     {
+        string mode;
+        try { var bounds = Screen.PrimaryScreen!.Bounds; mode = bounds.Width + "x" + bounds.Height; } catch { mode = ""; }
         lock (gate)
         {
-            if (fingerprint.Length > 0) return fingerprint;
-            string mode;
-            try { var bounds = Screen.PrimaryScreen!.Bounds; mode = bounds.Width + "x" + bounds.Height; } catch { mode = ""; }
+            var source = gpuReading.Item1 + "|" + gpuReading.Item2 + "|" + mode;
+            if (source == fingerprintSource) return fingerprint;
             using var sha = SHA256.Create();
-            var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(gpuReading.Item1 + "|" + gpuReading.Item2 + "|" + mode));
+            var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(source));
+            fingerprintSource = source;
             return fingerprint = BitConverter.ToString(hash, 0, 4).Replace("-", "").ToLowerInvariant();
         }
     }
@@ -496,30 +524,31 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         var at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         try
         {
-            if (s.ActiveGame != "NONE")
-                File.AppendAllText(Path.Combine(dataDirectory, "performance.csv"), string.Join(",", new[]
+            lock (logsGate)
+            {
+                if (s.ActiveGame != "NONE")
+                    File.AppendAllText(Path.Combine(dataDirectory, "performance.csv"), string.Join(",", new[]
+                    {
+                        at, Field(s.ActiveGame), Number(s.CpuPercent), Number(gameWorkingSetMb), Number(s.Fps), Number(s.FrameTimeMs), Number(s.GpuPercent),
+                        "", "", s.FocusState, Fingerprint(), "", "", "", "", Number(s.OnePercentLow), metrics == null ? "" : metrics.StutterCount.ToString(CultureInfo.InvariantCulture),
+                        Number(s.GpuTemperatureC), Field(gpuLimitMask)
+                    }) + "\n");
+                File.AppendAllText(Path.Combine(dataDirectory, "network.csv"), string.Join(",", new[]
                 {
-                    at, Field(s.ActiveGame), Number(s.CpuPercent), Number(gameWorkingSetMb), Number(s.Fps), Number(s.FrameTimeMs), Number(s.GpuPercent),
-                    "", "", s.FocusState, Fingerprint(), "", "", "", "", Number(s.OnePercentLow), metrics == null ? "" : metrics.StutterCount.ToString(CultureInfo.InvariantCulture),
-                    Number(s.GpuTemperatureC), Field(gpuLimitMask)
+                    at, Field(adapterName), Field(adapterStatus), Number(downMbps), Number(upMbps), Field(topTrafficProcess), Field(s.ActiveGame),
+                    Number(internetReply), Number(internetChange), probeTimedOut ? "100" : "0", Number(gatewayReply), lagSnapshot.State
                 }) + "\n");
-            File.AppendAllText(Path.Combine(dataDirectory, "network.csv"), string.Join(",", new[]
-            {
-                at, Field(adapterName), Field(adapterStatus), Number(downMbps), Number(upMbps), Field(topTrafficProcess), Field(s.ActiveGame),
-                Number(s.InternetLatencyMs), Number(s.InternetJitterMs), Number(s.InternetLossPercent), Number(s.GatewayLatencyMs), lagSnapshot.State
-            }) + "\n");
-            File.AppendAllText(Path.Combine(dataDirectory, "system-load.csv"), string.Join(",", new[]
-            {
-                at, Number(s.CpuPercent), Number(s.RamPercent), Field(busiestProcess), Number(busiestProcessCpu)
-            }) + "\n");
+                File.AppendAllText(Path.Combine(dataDirectory, "system-load.csv"), string.Join(",", new[]
+                {
+                    at, Number(s.CpuPercent), Number(s.RamPercent), Field(busiestProcess), Number(busiestProcessCpu)
+                }) + "\n");
+            }
         }
         catch
         {
             // A full or locked disk loses these rows but never stops the measurements.
         }
     }
-
-    // ---- Incidents ----
 
     private void RecordIncident(PridanorPerformanceIncident incident)
     {
@@ -552,7 +581,8 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             Flag("gpuThermalLimit", limit.ThermalActive); Flag("gpuPowerLimit", limit.PowerCapActive); Flag("gpuPowerBrake", limit.PowerBrakeActive);
             Add("hardPageReadsPerSecond", pages); Add("diskLatencyMs", disk);
             var observations = new JsonArray();
-            var correlation = PridanorIncidentCorrelation.AnalyzeFiles(dataDirectory, DateTime.UtcNow, incident.Game ?? "");
+            PridanorIncidentCorrelationResult correlation;
+            lock (logsGate) correlation = PridanorIncidentCorrelation.AnalyzeFiles(dataDirectory, DateTime.UtcNow, incident.Game ?? "");
             if (correlation.Comparable)
             {
                 observations.Add(correlation.StrongestLead);
@@ -576,8 +606,6 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             // An incident that cannot be saved is dropped; measuring continues.
         }
     }
-
-    // ---- What the bridge serves ----
 
     public string IncidentsJson()
     {

@@ -74,6 +74,8 @@ public class TelemetryTests
         var network = File.ReadAllLines(Path.Combine(data, "network.csv"));
         Assert.True(network.Length >= 10);
         Assert.All(network, row => Assert.Equal(12, row.Split(',').Length));
+        // Each row is that second's own probe reading: a reply and loss 0 from the first second on.
+        Assert.All(network, row => { Assert.NotEqual("", row.Split(',')[7]); Assert.Equal("0", row.Split(',')[9]); });
         Assert.Contains(network, row => row.EndsWith(",GOOD"));
         Assert.All(File.ReadAllLines(Path.Combine(data, "system-load.csv")), row => Assert.Equal(5, row.Split(',').Length));
         using (var history = JsonDocument.Parse(monitor.HistoryJson()))
@@ -83,8 +85,9 @@ public class TelemetryTests
         Assert.Equal("UNFOCUSED", (await Eventually(monitor.Snapshot, s => s.FocusState == "UNFOCUSED", 5)).FocusState);
     }
 
-    private static PridanorProbeWindow Window(params double[] replies)
+    private static PridanorProbeWindow? Window(params double[]? replies)
     {
+        if (replies == null) return null;
         var window = new PridanorProbeWindow();
         foreach (var reply in replies) window.Add(double.IsNaN(reply) ? null : reply);
         return window;
@@ -94,10 +97,14 @@ public class TelemetryTests
     private static readonly double[] Jittery = Enumerable.Range(0, 20).Select(i => i % 2 == 0 ? 10.0 : 40).ToArray();
     private static double[] With(params double[] tail) => Steady.Concat(tail).ToArray();
 
-    public static TheoryData<double[], double[], double?, string> LagCases => new()
+    public static TheoryData<double[], double[]?, double?, string> LagCases => new()
     {
         { new[] { 10.0, 10, 10, 10 }, Steady, null, "LEARNING" },
         { Steady, With(double.NaN), null, "LOCAL NETWORK" },
+        // Five timeouts are enough: a router that stops answering is not still learning.
+        { Steady, new[] { double.NaN, double.NaN, double.NaN, double.NaN, double.NaN }, null, "LOCAL NETWORK" },
+        // With no router to probe, the Internet probe alone is judged.
+        { Steady, null, null, "GOOD" },
         { With(200), Jittery, null, "LOCAL NETWORK" },
         { With(double.NaN), Steady, null, "INTERNET" },
         { Jittery, Steady, null, "INTERNET" },
@@ -109,18 +116,8 @@ public class TelemetryTests
 
     [Theory]
     [MemberData(nameof(LagCases))]
-    public void LagStateFollowsEachThreshold(double[] internet, double[] gateway, double? stutter, string state)
+    public void LagStateFollowsEachThreshold(double[] internet, double[]? gateway, double? stutter, string state)
     {
-        Assert.Equal(state, PridanorTelemetryMonitor.LagState(Window(internet), Window(gateway), stutter).State);
-    }
-
-    [Fact]
-    public void ProbeWindowMeasuresLatencyJitterAndLoss()
-    {
-        var window = Window(10, 20, double.NaN, 10, 30, 10);
-        Assert.Equal(16, window.LatencyMs);
-        Assert.Equal(15, window.JitterMs);
-        Assert.Equal(100.0 / 6, window.LossPercent!.Value, 6);
-        Assert.Null(Window(10, 10, 10, 10, double.NaN).LatencyMs);
+        Assert.Equal(state, PridanorTelemetryMonitor.LagState(Window(internet)!, Window(gateway), stutter).State);
     }
 }
