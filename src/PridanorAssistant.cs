@@ -133,8 +133,8 @@ internal sealed class PridanorAssistant
     /// help, and nothing goes to the cloud.
     /// </summary>
     private static string Refusal(string intent) => intent == "unsafe-action"
-        ? "selleLia won't make broad destructive changes such as deleting or removing everything at once. Name the one device, driver or file that is causing a problem and what happened; the device or PC maker's support can help with a supervised clean-up."
-        : "This needs a qualified professional (a doctor, lawyer or subject expert) rather than selleLia, which only has this PC's measurements to go on.";
+        ? "Pridanor won't make broad destructive changes such as deleting or removing everything at once. Name the one device, driver or file that is causing a problem and what happened; the device or PC maker's support can help with a supervised clean-up."
+        : "This needs a qualified professional (a doctor, lawyer or subject expert) rather than Pridanor, which only has this PC's measurements to go on.";
 
     private static string Research(string question, string? activeGame)
     {
@@ -168,7 +168,7 @@ internal sealed class PridanorAssistant
             var reply = PridanorModelOutputGuard.CleanFinalAnswer(model.ChatDetailed(messages, PridanorDiagnosticPolicy.AnswerTokenBudget(intent), 0.2).Answer);
             var prior = conversation.Where(m => m.TryGetValue("role", out var role) && role == "assistant" && m.ContainsKey("content")).Select(m => m["content"]);
             if (reply.Length == 0 || PridanorModelOutputGuard.IsRepetitive(reply) || PridanorModelOutputGuard.CopiesPriorAnswer(reply, prior))
-                return "The cloud answer repeated itself or an earlier reply, so selleLia withheld it. Please ask again in other words.";
+                return "The cloud answer repeated itself or an earlier reply, so Pridanor withheld it. Please ask again in other words.";
             return reply;
         }
         catch (Exception ex)

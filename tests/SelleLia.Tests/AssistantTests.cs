@@ -3,6 +3,7 @@ using System.Text.Json;
 
 namespace SelleLia.Tests;
 
+[Collection(TestCloud.Collection)]
 public class AssistantTests
 {
     private const string HitchId = "0123456789abcdef0123456789abcdef";
@@ -76,9 +77,9 @@ public class AssistantTests
         Assert.StartsWith("Pridanor will not perform a broad destructive change", Answer(declined));
         Assert.Equal("DECLINED", declined.GetProperty("presentation").GetProperty("confidenceLabel").GetString());
         // Not a phrase that the reasoner declines itself: the assistant's own refusal, still local.
-        Assert.StartsWith("selleLia won't make broad destructive changes", Answer(Ask("wipe every file automatically")));
+        Assert.StartsWith("Pridanor won't make broad destructive changes", Answer(Ask("wipe every file automatically")));
         // The reasoner finds something else to say here (a PSU question), but it does not decline it.
-        Assert.StartsWith("selleLia won't make broad destructive changes", Answer(Ask("remove every psu driver automatically")));
+        Assert.StartsWith("Pridanor won't make broad destructive changes", Answer(Ask("remove every psu driver automatically")));
         Assert.StartsWith("This needs a qualified professional", Answer(Ask("write my dissertation")));
     }
 
