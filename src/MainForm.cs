@@ -37,12 +37,12 @@ internal partial class MainForm
         var menu = new ContextMenuStrip();
         menu.Items.Add("Open selleLia", null, (_, _) => ShowWindow());
         menu.Items.Add("Cloud account", null, (_, _) => ShowAccount());
-        phoneItem = new ToolStripMenuItem("Phone connection") { Checked = MobileEnabled() };
-        phoneItem.Click += (_, _) => { mobile.SetEnabled(!phoneItem.Checked); phoneItem.Checked = MobileEnabled(); };
+        phoneItem = new ToolStripMenuItem("Phone connection");
+        phoneItem.Click += (_, _) => mobile.SetEnabled(!phoneItem.Checked);
         menu.Items.Add(phoneItem);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitProgram());
-        // The tray menu is also opened from the page, so it is refreshed before each showing.
+        // The page can switch the phone too (POST /api/mobile), so the mark is read before each showing.
         menu.Opening += (_, _) => phoneItem.Checked = MobileEnabled();
         tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "selleLia", ContextMenuStrip = menu, Visible = true };
         tray.DoubleClick += (_, _) => ShowWindow();

@@ -78,7 +78,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
     // The latest readings, replaced whole once a second.
     private PridanorTelemetrySnapshot current = new();
     private PridanorLagSnapshot lag = new();
-    private string adapterName = "Unavailable", adapterStatus = "Unavailable", topTrafficProcess = "", topTrafficConfidence = "NONE";
+    private string adapterName = "Unavailable", adapterStatus = "Unavailable", topTrafficProcess = "";
     private double downMbps, upMbps, ramTotalMb, ramUsedMb, busiestProcessCpu;
     private string busiestProcess = "", gpuLimitMask = "";
     private PridanorGpuLimitState gpuLimit = new();
@@ -247,7 +247,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         }
         var metrics = PridanorFrameMetrics.Calculate(frames);
 
-        var snapshot = new PridanorTelemetrySnapshot { ActiveGame = activeGame, FocusState = focus, CapturedAtUtc = now };
+        var snapshot = new PridanorTelemetrySnapshot { ActiveGame = activeGame, FocusState = focus };
         if (metrics != null)
         {
             snapshot.Fps = metrics.Fps; snapshot.OnePercentLow = metrics.OnePercentLowFps;
@@ -450,8 +450,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
             }
         }
         catch { adapterName = adapterStatus = "Unavailable"; }
-        topTrafficProcess = processNetwork.Status is "MEASURING" or "ADMIN REQUIRED" ? processNetwork.TopProcess(out topTrafficConfidence, out _, out _) : "UNAVAILABLE";
-        if (topTrafficProcess == "UNAVAILABLE") topTrafficConfidence = "NONE";
+        topTrafficProcess = processNetwork.Status is "MEASURING" or "ADMIN REQUIRED" ? processNetwork.TopProcess(out _, out _, out _) : "UNAVAILABLE";
         return gatewayWindow;
     }
 
@@ -638,7 +637,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                 latencyMs = Round(lag.InternetLatencyMs), jitterMs = Round(lag.InternetJitterMs), packetLossPct = Round(lag.InternetLossPct),
                 gatewayLatencyMs = Round(lag.GatewayLatencyMs), gatewayJitterMs = Round(lag.GatewayJitterMs), gatewayLossPct = Round(lag.GatewayLossPct),
                 lagState = lag.State, lagCause = lag.Cause, lagRecommendation = lag.Recommendation, lagConfidence = lag.Confidence,
-                topProcess = topTrafficProcess, topProcessConfidence = topTrafficConfidence
+                topProcess = topTrafficProcess
             });
     }
 
@@ -647,8 +646,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         lock (gate)
             return JsonSerializer.Serialize(new
             {
-                cpu = Round(current.CpuPercent ?? 0), ramTotalMb = Math.Round(ramTotalMb), ramUsedMb = Math.Round(ramUsedMb),
-                gpuTemperature = Round(current.GpuTemperatureC ?? -1), topProcess = busiestProcess, topProcessCpu = Round(busiestProcessCpu)
+                ramTotalMb = Math.Round(ramTotalMb), ramUsedMb = Math.Round(ramUsedMb), gpuTemperature = Round(current.GpuTemperatureC ?? -1)
             });
     }
 

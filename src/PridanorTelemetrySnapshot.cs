@@ -27,7 +27,7 @@ internal sealed class PridanorTelemetrySnapshot
     public double? InternetLatencyMs, InternetJitterMs, InternetLossPercent, GatewayLatencyMs, GatewayJitterMs, GatewayLossPercent;
     // System.
     public double? CpuPercent, HottestCpuThreadPercent, GpuPercent, RamPercent, VramPercent, GpuTemperatureC, StorageFreePercent;
-    public bool? GpuThermalLimitActive, StorageHealthPassed;
+    public bool? GpuThermalLimitActive;
 
     public PridanorTelemetrySnapshot Copy() => (PridanorTelemetrySnapshot)MemberwiseClone();
 
@@ -53,7 +53,7 @@ internal sealed class PridanorTelemetrySnapshot
         if (!Fresh(SystemSampledAtUtc, now, SystemFreshSeconds))
         {
             CpuPercent = HottestCpuThreadPercent = GpuPercent = RamPercent = VramPercent = GpuTemperatureC = StorageFreePercent = null;
-            GpuThermalLimitActive = StorageHealthPassed = null;
+            GpuThermalLimitActive = null;
         }
     }
 
@@ -84,7 +84,7 @@ internal sealed class PridanorTelemetrySnapshot
             Fps = Fps, FrameTimeMs = FrameTimeMs, OnePercentLow = OnePercentLow, StutterRatePercent = StutterRatePercent,
             InternetLatencyMs = InternetLatencyMs, InternetJitterMs = InternetJitterMs, InternetLossPercent = InternetLossPercent,
             GatewayLatencyMs = GatewayLatencyMs, GatewayJitterMs = GatewayJitterMs, GatewayLossPercent = GatewayLossPercent,
-            StorageFreePercent = StorageFreePercent, StorageHealthPassed = StorageHealthPassed,
+            StorageFreePercent = StorageFreePercent,
             CapturedAtUtc = CapturedAtUtc, FocusState = FocusState
         };
     }
