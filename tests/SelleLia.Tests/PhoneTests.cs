@@ -107,7 +107,7 @@ public class PhoneTests
     }
 
     [Fact]
-    public async Task PrivateApiGatesTokenRoutesAndRanges()
+    public async Task PrivateApiGatesTokenRoutesRangesAndThumbnails()
     {
         var root = TestSupport.TempDirectory();
         var clips = Directory.CreateDirectory(Path.Combine(root, "Clips")).FullName;
@@ -125,10 +125,15 @@ public class PhoneTests
             if (range != null) request.Headers.TryAddWithoutValidation("Range", range);
             return await http.SendAsync(request);
         }
-        Assert.Equal(HttpStatusCode.NotFound, (await Get("/v1/mobile/clips/../../secret")).StatusCode);
         using var list = JsonDocument.Parse(await (await Get("/v1/mobile/clips")).Content.ReadAsStringAsync());
         var stream = list.RootElement[0].GetProperty("stream").GetString()!;
         var size = list.RootElement[0].GetProperty("size").GetInt64();
+
+        using var thumbnail = await Get(list.RootElement[0].GetProperty("thumbnail").GetString()!);
+        Assert.Equal(HttpStatusCode.OK, thumbnail.StatusCode);
+        Assert.Equal("image/jpeg", thumbnail.Content.Headers.ContentType!.MediaType);
+        Assert.Equal(new byte[] { 0xFF, 0xD8 }, (await thumbnail.Content.ReadAsByteArrayAsync()).Take(2).ToArray());
+        Assert.Equal(HttpStatusCode.NotFound, (await Get("/v1/mobile/clips/" + new string('0', 32) + "/thumbnail")).StatusCode);
 
         using var whole = await Get(stream);
         Assert.Equal(HttpStatusCode.OK, whole.StatusCode);

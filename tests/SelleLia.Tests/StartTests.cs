@@ -3,6 +3,7 @@ using System.Text;
 
 namespace SelleLia.Tests;
 
+[Collection(TestCloud.Collection)]
 public class StartTests
 {
     [Fact]

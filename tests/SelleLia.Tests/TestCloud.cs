@@ -10,6 +10,11 @@ namespace SelleLia.Tests;
 /// </summary>
 internal static class TestCloud
 {
+    /// <summary>
+    /// The test classes that sign the shared client in or read its state run in this one collection,
+    /// so never in parallel with each other.
+    /// </summary>
+    public const string Collection = "Shared cloud client";
     public static volatile bool Paid;
     public static volatile string ChatAnswer = "cloud answer";
     public static volatile string ResearchJson = "{\"answer\":\"found\",\"records\":[]}";

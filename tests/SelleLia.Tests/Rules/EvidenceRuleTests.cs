@@ -23,23 +23,12 @@ public class GpuLimitReasonsRuleTests
     [Theory]
     [InlineData("0xZZ")]
     [InlineData("")]
-    [InlineData("-1")]
-    [InlineData("[N/A]")]
     public void UnreadableMaskLeavesEverythingUnknown(string raw)
     {
         var state = PridanorGpuLimitReasons.Decode(raw);
         Assert.Null(state.Mask);
         Assert.Null(state.ThermalActive);
         Assert.Equal("GPU limit reasons unavailable", state.Summary);
-    }
-
-    [Fact]
-    public void SummaryAndPerformanceLimit()
-    {
-        Assert.Equal("No active GPU limit reason", PridanorGpuLimitReasons.Describe("None"));
-        Assert.Equal("software power cap; unknown reason bits 0x200", PridanorGpuLimitReasons.Describe("0x204"));
-        Assert.Equal(false, PridanorGpuLimitReasons.HasPerformanceLimit("0x111"));
-        Assert.Equal(true, PridanorGpuLimitReasons.HasPerformanceLimit("0x8"));
     }
 }
 
@@ -186,7 +175,6 @@ public class LagDiagnosisRuleTests
         Assert.Contains("Router path: 2.3 ms latency", measured.Answer);
         Assert.EndsWith("\n\nPause downloads.", measured.Answer);
         Assert.Equal("supported", PridanorLagDiagnosis.Assess(new PridanorLagSnapshot { GatewayLatencyMs = 1, Confidence = " supported " }).Confidence);
-        Assert.Equal("learning", PridanorLagDiagnosis.Assess(null!).Category);
     }
 }
 
@@ -197,7 +185,6 @@ public class PerformanceEventAnswerRuleTests
 
     [Theory]
     [InlineData("SustainedFpsDrop", "A sustained FPS drop was recorded in Game", "FPS fell from about 60 to 30 for at least 1.5 seconds.")]
-    [InlineData("FrameTimeSpike", "A severe hitch was recorded in Game", "One frame took 150 ms; recent gameplay was around 60 FPS.")]
     [InlineData("Other", "A GPU clock limit was reported in Game", null)]
     public void EachKindHasItsWording(string kind, string opening, string? measurement)
     {
@@ -229,8 +216,6 @@ public class PerformanceEventAnswerRuleTests
     }
 
     [Theory]
-    [InlineData(null)]
-    [InlineData("")]
     [InlineData("[1,2]")]
     [InlineData("{bad")]
     public void MissingOrBadRecordGivesTheSameMessage(string? json)

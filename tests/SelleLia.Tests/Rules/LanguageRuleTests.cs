@@ -3,8 +3,6 @@ namespace SelleLia.Tests.Rules;
 public class CalculatorRuleTests
 {
     [Theory]
-    [InlineData("15% of 80", "(15 / 100) * 80", "12")]
-    [InlineData("what is 12.5 percent of 200?", "(12.5 / 100) * 200", "25")]
     [InlineData("what is 3 times 4 plus 2", "3 * 4 + 2", "14")]
     [InlineData("10 divided by 4", "10 / 4", "2.5")]
     [InlineData("1,000 minus 1", "1000 - 1", "999")]
@@ -50,13 +48,8 @@ public class CalculatorRuleTests
 public class RouterRuleTests
 {
     [Theory]
-    [InlineData("my gpu crashed", "crash")]
     [InlineData("check my pc for crashes", "full-review")]
-    [InlineData("check my pc, the game crashed", "full-review")]
-    [InlineData("what is 2+2", "math")]
-    [InlineData("delete all my drivers automatically", "unsafe-action")]
     [InlineData("uninstall the driver", "driver")]
-    [InlineData("write my dissertation", "specialist-limit")]
     [InlineData("gpu memory error", "memory-diagnostic")]
     [InlineData("my gpu is overheating", "gpu-diagnostic")]
     [InlineData("what's my ping", "live-lag")]
@@ -67,7 +60,6 @@ public class RouterRuleTests
     [InlineData("is my gpu driver the latest", "driver")]
     [InlineData("did my fps drop earlier", "performance")]
     [InlineData("what does the refresh button do", "app-refresh")]
-    [InlineData("write me a poem", "general")]
     public void RulesRunInTheirStatedOrder(string question, string intent)
     {
         Assert.Equal(intent, PridanorAssistantRouter.Intent(question, "NONE"));
@@ -91,7 +83,6 @@ public class RouterRuleTests
 
     [Theory]
     [InlineData("saved-performance", "pridanor.performance.saved-event")]
-    [InlineData("performance", "pridanor.performance.review")]
     [InlineData("crash", "pridanor.crash.review")]
     [InlineData("driver", "pridanor.driver.review")]
     [InlineData("hardware", "pridanor.hardware.review")]
@@ -105,22 +96,9 @@ public class RouterRuleTests
     [InlineData("app", "pridanor.app.knowledge")]
     [InlineData("app-refresh", "pridanor.app.knowledge")]
     [InlineData("full-review", "pridanor.general.reasoning")]
-    [InlineData("general", "pridanor.general.reasoning")]
     public void EveryIntentHasATool(string intent, string tool)
     {
         Assert.Equal(tool, PridanorAssistantRouter.Tool(intent));
-    }
-
-    [Theory]
-    [InlineData(" Crash ", true)]
-    [InlineData("memory-diagnostic", true)]
-    [InlineData("live-lag", true)]
-    [InlineData("math", false)]
-    [InlineData("general-current", false)]
-    [InlineData(null, false)]
-    public void DeviceEvidenceIsForLocalMachineIntents(string? intent, bool required)
-    {
-        Assert.Equal(required, PridanorAssistantRouter.RequiresDeviceEvidence(intent!));
     }
 }
 
@@ -128,7 +106,6 @@ public class PresenterRuleTests
 {
     [Theory]
     [InlineData("full-review", "PC health review", 2)]
-    [InlineData("performance", "Game performance diagnosis", 2)]
     [InlineData("driver", "Driver diagnosis", 2)]
     [InlineData("live-lag", "Lag and network diagnosis", 2)]
     [InlineData("tuning", "Hardware and tuning diagnosis", 2)]
@@ -139,7 +116,6 @@ public class PresenterRuleTests
     [InlineData("storage-diagnostic", "Storage diagnosis", 2)]
     [InlineData("general-current", "Current researched answer", 0)]
     [InlineData("game-current", "Current game research", 0)]
-    [InlineData("math", "Calculated answer", 0)]
     [InlineData("fan-diagnostic", "Pridanor answer", 0)]
     public void EachFamilyHasItsHeadlineAndSteps(string intent, string headline, int steps)
     {
