@@ -88,6 +88,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
 
     private PerformanceCounter? cpuTotal, pageReads, diskLatency;
     private PerformanceCounter[] cpuCores = Array.Empty<PerformanceCounter>();
+    private IEnumerable<PerformanceCounter?> Counters() => cpuCores.Append(cpuTotal).Append(pageReads).Append(diskLatency);
     private long lastAdapterBytesIn = -1, lastAdapterBytesOut = -1, lastAdapterAt;
     private string lastAdapterId = "";
     // That second's own probe readings for network.csv; the live figures keep the rolling windows.
@@ -302,7 +303,7 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
                 }
                 // A rate counter's first value is always 0, so each is primed now and first read a
                 // second later; until then the readings stay unmeasured.
-                foreach (var counter in cpuCores.Append(cpuTotal).Append(pageReads).Append(diskLatency)) counter?.NextValue();
+                foreach (var counter in Counters()) counter?.NextValue();
             }
             else
             {
@@ -689,6 +690,6 @@ internal sealed class PridanorTelemetryMonitor : IDisposable
         stopping = true;
         try { if (presentMon is { HasExited: false }) presentMon.Kill(); } catch { }
         sampleThread?.Join(2500);
-        foreach (var counter in cpuCores.Append(cpuTotal).Append(pageReads).Append(diskLatency)) counter?.Dispose();
+        foreach (var counter in Counters()) counter?.Dispose();
     }
 }
