@@ -91,7 +91,10 @@ internal static class PridanorCrashDiagnosis
             result.NextChecks.Add("Compare with the laptop/GPU maker's last known-stable driver using its normal installer clean-install option. A repeatable change across driver versions supports a driver regression.");
             result.NextChecks.Add("Log GPU temperature, clock, power, and load through the failure. A timeout with normal telemetry weakens a thermal theory; clock collapse or a temperature/power limit immediately beforehand strengthens it.");
         }
-        else if (Has(code, "0x0000001a", "0x00000050", "0x0000004e", "0x0000000a") || Has(report, "memory_management", "page_fault_in_nonpaged_area", "pfn_list_corrupt", "irql_not_less_or_equal"))
+        // DRIVER_IRQL_NOT_LESS_OR_EQUAL contains IRQL_NOT_LESS_OR_EQUAL, so the memory branch takes
+        // only the plain name and leaves the driver one to the kernel driver branch below.
+        else if (Has(code, "0x0000001a", "0x00000050", "0x0000004e", "0x0000000a") || Has(report, "memory_management", "page_fault_in_nonpaged_area", "pfn_list_corrupt")
+            || Regex.IsMatch(report, "(?<!driver_)irql_not_less_or_equal", RegexOptions.IgnoreCase))
         {
             result.Family = "memory access/corruption";
             result.Confidence = "MODERATE";

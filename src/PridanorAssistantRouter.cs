@@ -25,13 +25,13 @@ internal static class PridanorAssistantRouter
         // refresh or product manual), and a refresh request must remain a local app action instead of
         // falling through to math or a generic/current-information provider path.
         if (Regex.IsMatch(p, @"\bperformance event\s+[a-f0-9]{32}\b")) return "saved-performance";
-        // "refresh" alone is not enough; it needs an app or meaning word beside it, so "refresh
-        // rate" questions fall through.
-        if (Regex.IsMatch(p, @"\b(refresh)\b") &&
+        // "refresh" alone is not enough; it needs an app or meaning word beside it, and "refresh
+        // rate" never counts, so display questions such as "what does refresh rate mean" fall through.
+        if (Regex.IsMatch(p, @"\b(refresh)\b(?!\s+rate)") &&
             Regex.IsMatch(p, @"\b(pridanor|app|button|header|work|does|do|mean)\b")) return "app-refresh";
 
         // Math is tried before the specialist and unsafe gates. Input the calculator accepts
-        // cannot hold other letters anyway, apart from sqrt, abs and pi.
+        // cannot hold other letters anyway, apart from sqrt, abs, pi and an exponent's e.
         if (PridanorCalculator.TryCalculate(question, out _, out _)) return "math";
 
         // These categories cannot be verified by current device facts or local browsing. A human
@@ -153,6 +153,8 @@ internal static class PridanorAssistantRouter
         "crash" => "pridanor.crash.review",
         "driver" => "pridanor.driver.review",
         "hardware" or "tuning" => "pridanor.hardware.review",
+        // The whole-PC review gets the same diagnostics workflow as a component problem.
+        "full-review" => "pridanor.hardware.component-diagnosis",
         _ when intent.EndsWith("-diagnostic", StringComparison.Ordinal) => "pridanor.hardware.component-diagnosis",
         "network" => "pridanor.network.review",
         "live-lag" => "pridanor.network.lag-attribution",

@@ -54,11 +54,11 @@ internal static class PridanorCalculator
         // the strict parser keeps its invariant-decimal contract and returns no answer if that causes
         // ambiguous grammar rather than inventing one.
         input = Regex.Replace(input, @"(?<=\d),(?=\d{3}(?:\D|$))", "", RegexOptions.CultureInvariant);
-        // Any letters left over must spell only sqrt, abs or pi, so plain prose fails here instead
-        // of in the parser.
+        // Any letters left over must spell only sqrt, abs or pi, or be an exponent marker after a
+        // digit ("1e5"), so plain prose fails here instead of in the parser.
         if (string.IsNullOrWhiteSpace(input) ||
             (Regex.IsMatch(input, @"[A-Za-z]", RegexOptions.CultureInvariant) &&
-             !Regex.IsMatch(input, @"^(?:[\d\s.+\-*/^%(),]|sqrt|abs|pi)+$",
+             !Regex.IsMatch(input, @"^(?:[\d\s.+\-*/^%(),]|sqrt|abs|pi|(?<=\d)e)+$",
                  RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))) return false;
 
         try

@@ -132,7 +132,7 @@ internal static class PridanorFocusedAnswer
             selected = selected.OrderByDescending(x => x.when).ToList();
             if (selected.Count == 0) return null;
             var selectedGame = CleanLabel(Text(selected[0].item, "game"));
-            selected = selected.Where(x => string.Equals(Text(x.item, "game"), selectedGame, StringComparison.OrdinalIgnoreCase)).ToList();
+            selected = selected.Where(x => string.Equals(CleanLabel(Text(x.item, "game")), selectedGame, StringComparison.OrdinalIgnoreCase)).ToList();
             // Narrowing by kind happens only when at least one event of that kind exists. A hitch
             // question with no FrameTimeSpike events falls back to the newest event of any kind
             // instead of returning nothing.

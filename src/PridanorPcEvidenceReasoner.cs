@@ -44,9 +44,11 @@ internal static class PridanorPcEvidenceReasoner
     {
         foreach (var label in labels)
         {
+            // A label never matches inside "video memory", so the RAM reading's bare "memory"
+            // does not take the VRAM figure.
             var match = Regex.Match(
                 value ?? "",
-                @"(?<![A-Za-z0-9])" + Regex.Escape(label) + @"\s*(?:[:=/]|is)?\s*(\d+(?:\.\d+)?)\s*%",
+                @"(?<![A-Za-z0-9])(?<!video\s+)" + Regex.Escape(label) + @"\s*(?:[:=/]|is)?\s*(\d+(?:\.\d+)?)\s*%",
                 RegexOptions.IgnoreCase);
             // A failed parse falls through to the next label instead of ending the search.
             if (match.Success && double.TryParse(
@@ -224,7 +226,9 @@ internal static class PridanorPcEvidenceReasoner
                     ? "System memory/commit is " + ramPercent.Value.ToString("0.#", CultureInfo.InvariantCulture) + "%."
                     : "The evidence reports high commit, hard faults, or paging.",
                 "Close or restart the largest non-game memory user, then repeat the same scene.");
-            if (vramPercent.HasValue)
+            // The comparison is lifted, so the line is left out unless both readings exist and
+            // VRAM really is the lower one.
+            if (vramPercent < ramPercent)
                 Add(result,
                     "VRAM is " + vramPercent.Value.ToString("0.#", CultureInfo.InvariantCulture) +
                     "%, below the measured system-memory pressure.",

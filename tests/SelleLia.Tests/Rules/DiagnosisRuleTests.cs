@@ -10,6 +10,7 @@ public class CrashDiagnosisRuleTests
     [InlineData("bugcheck 0x0000001A", "memory access/corruption", "MODERATE")]
     [InlineData("IRQL_NOT_LESS_OR_EQUAL", "memory access/corruption", "MODERATE")]
     [InlineData("DPC_WATCHDOG_VIOLATION", "kernel driver/timing", "MODERATE")]
+    [InlineData("DRIVER_IRQL_NOT_LESS_OR_EQUAL", "kernel driver/timing", "MODERATE")]
     [InlineData("0x0000009f on sleep", "kernel driver/timing", "MODERATE")]
     [InlineData("HYPERVISOR_ERROR", "hypervisor/firmware", "MODERATE")]
     [InlineData("0x00020001", "hypervisor/firmware", "MODERATE")]
@@ -63,6 +64,13 @@ public class EvidenceReasonerRuleTests
         var result = Measured("memory-diagnostic", "is my memory ok", c => { c.RamPercent = ram; c.VramPercent = vram; });
         Assert.Equal(family, result.Family);
         Assert.Equal(confidence, result.Confidence);
+    }
+
+    [Fact]
+    public void VideoMemoryIsNotReadAsSystemRam()
+    {
+        var result = PridanorPcEvidenceReasoner.Assess(new PridanorPcEvidenceCase { Intent = "memory-diagnostic", Question = "is my memory ok", Evidence = "Video memory: 89%. RAM: 40%." });
+        Assert.NotEqual("system-memory-pressure", result.Family);
     }
 
     [Fact]
@@ -176,6 +184,8 @@ public class FocusedAnswerRuleTests
         Assert.StartsWith("I don't have a matching", PridanorFocusedAnswer.Performance(question, live, Saved(Incident("FrameTimeSpike", 60, focus: "UNFOCUSED"))));
         Assert.StartsWith("I don't have a matching", PridanorFocusedAnswer.Performance(question, live, Saved(Incident("Crash", 60))));
         Assert.StartsWith("I don't have a matching", PridanorFocusedAnswer.Performance(question, live, "not json"));
+        // A saved label with stray spaces or a line break is the same game once cleaned.
+        Assert.StartsWith("Pridanor recorded this in Game", PridanorFocusedAnswer.Performance(question, live, Saved(Incident("FrameTimeSpike", 60, " Game\\n"))));
         // A session recap, or a game named in the question, looks past the active game.
         Assert.StartsWith("Pridanor recorded this in Other", PridanorFocusedAnswer.Performance("recap my session", live, Saved(Incident("FrameTimeSpike", 60, "Other"))));
         Assert.StartsWith("Pridanor recorded this in Valorant", PridanorFocusedAnswer.Performance("did Valorant hitch", live, Saved(Incident("FrameTimeSpike", 30), Incident("FrameTimeSpike", 60, "Valorant"))));

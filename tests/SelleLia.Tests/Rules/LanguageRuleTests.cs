@@ -79,6 +79,7 @@ public class RouterRuleTests
     public void RefreshRateIsNotAnAppRefresh()
     {
         Assert.NotEqual("app-refresh", PridanorAssistantRouter.Intent("what is a good refresh rate", "NONE"));
+        Assert.NotEqual("app-refresh", PridanorAssistantRouter.Intent("what does a monitor refresh rate mean", "NONE"));
     }
 
     [Theory]
@@ -95,7 +96,7 @@ public class RouterRuleTests
     [InlineData("math", "pridanor.math.calculate")]
     [InlineData("app", "pridanor.app.knowledge")]
     [InlineData("app-refresh", "pridanor.app.knowledge")]
-    [InlineData("full-review", "pridanor.general.reasoning")]
+    [InlineData("full-review", "pridanor.hardware.component-diagnosis")]
     public void EveryIntentHasATool(string intent, string tool)
     {
         Assert.Equal(tool, PridanorAssistantRouter.Tool(intent));
