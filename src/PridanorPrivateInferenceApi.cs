@@ -139,11 +139,12 @@ sealed class PridanorPrivateInferenceApi : IDisposable
                 Write(context, 200, "{\"ok\":true,\"service\":\"pridanor-device-bridge\",\"inference\":false}");
                 return;
             }
-            // Only GET requests on the listed paths get past this check; everything else is
-            // answered 404 before authorization is tested.
-            if (context.Request.HttpMethod != "GET" ||
+            // Only GET requests (POST for the pairing rotation) on the listed paths get past this
+            // check; everything else is answered 404 before authorization is tested.
+            if ((context.Request.HttpMethod != "GET" && path != "/v1/mobile/pairing/rotate") ||
                 (path != "/v1/mobile/live" && path != "/v1/mobile/clips" && path != "/v1/clips" &&
-                 path != "/v1/mobile/sessions" && path != "/v1/sessions" &&
+                 path != "/v1/mobile/sessions" && path != "/v1/sessions" && path != "/v1/status" && path != "/v1/events" &&
+                 path != "/v1/mobile/events" && path != "/v1/mobile/pairing" && path != "/v1/mobile/pairing/rotate" &&
                  !Regex.IsMatch(path, @"^/v1/mobile/clips/[a-f0-9]{32}/(?:stream|thumbnail)$", RegexOptions.IgnoreCase)))
             {
                 Write(context, 404, "{\"error\":\"Not found.\"}");
@@ -278,9 +279,9 @@ sealed class PridanorPrivateInferenceApi : IDisposable
         {
             var json = BridgeGet("/api/mobile-hardware");
             using var parsed = JsonDocument.Parse(json);
-            // Only a JSON object replaces the cache; the bridge fallback object also qualifies, so
-            // an unreachable bridge can cache {"available":false} for five minutes.
-            if (parsed.RootElement.ValueKind == JsonValueKind.Object)
+            // Only a JSON object replaces the cache, and not the bridge fallback, so an unreachable
+            // bridge never hides the last good hardware identity.
+            if (parsed.RootElement.ValueKind == JsonValueKind.Object && json != "{\"available\":false}")
             {
                 mobileHardwareCache = json;
                 mobileHardwareCachedAt = DateTime.UtcNow;
@@ -645,8 +646,7 @@ sealed class PridanorPrivateInferenceApi : IDisposable
             var rangeHeader = context.Request.Headers["Range"];
             if (!string.IsNullOrWhiteSpace(rangeHeader))
             {
-                // Only a single range is accepted; "bytes=-500" leaves start at 0 and end at 500
-                // rather than meaning the last 500 bytes.
+                // Only a single range is accepted; "bytes=-500" is a suffix range, the last 500 bytes.
                 var match = Regex.Match(rangeHeader, @"^bytes=(\d*)-(\d*)$");
                 if (!match.Success)
                 {
@@ -656,7 +656,8 @@ sealed class PridanorPrivateInferenceApi : IDisposable
                     return;
                 }
                 if (match.Groups[1].Length > 0) start = long.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
-                if (match.Groups[2].Length > 0) end = long.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+                else if (match.Groups[2].Length > 0) start = Math.Max(0, length - long.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture));
+                if (match.Groups[1].Length > 0 && match.Groups[2].Length > 0) end = long.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
                 else end = length - 1;
                 // An empty file always fails here because start 0 is not below length 0.
                 if (start < 0 || start >= length || end < start)

@@ -60,7 +60,7 @@ internal sealed class PridanorPublicMobileBridge : IDisposable
         // When off, a fixed status JSON is returned that includes the last start error.
         lock (gate)
             return relay?.StatusJson() ?? JsonSerializer.Serialize(new {
-                enabled = false, connected = false, ready = true, response = false,
+                enabled = false, connected = false, ready = false, response = false,
                 phase = "OFF", wallClockConfirmed = false, error
             });
     }

@@ -104,6 +104,7 @@ public class PhoneTests
         Assert.Contains("\"connected\":true", mobile.StatusJson());
         mobile.SetEnabled(false);
         Assert.Contains("\"phase\":\"OFF\"", mobile.StatusJson());
+        Assert.Contains("\"ready\":false", mobile.StatusJson());
     }
 
     [Fact]
@@ -116,15 +117,18 @@ public class PhoneTests
         api.Start();
         var http = TestSupport.Http;
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(api.Endpoint + "/v1/mobile/clips")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(api.Endpoint + "/v1/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(api.Endpoint + "/v1/other")).StatusCode);
 
-        async Task<HttpResponseMessage> Get(string path, string? range = null)
+        async Task<HttpResponseMessage> Get(string path, string? range = null, string method = "GET")
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, api.Endpoint + path);
+            var request = new HttpRequestMessage(new HttpMethod(method), api.Endpoint + path) { Content = method == "POST" ? new StringContent("") : null };
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + File.ReadAllText(api.TokenPath).Trim());
             if (range != null) request.Headers.TryAddWithoutValidation("Range", range);
             return await http.SendAsync(request);
         }
+        // The status and pairing routes have handlers behind the gate; no relay is attached here.
+        Assert.Equal(HttpStatusCode.OK, (await Get("/v1/status")).StatusCode);
+        Assert.Equal("{\"available\":false}", await (await Get("/v1/mobile/pairing/rotate", method: "POST")).Content.ReadAsStringAsync());
         using var list = JsonDocument.Parse(await (await Get("/v1/mobile/clips")).Content.ReadAsStringAsync());
         var stream = list.RootElement[0].GetProperty("stream").GetString()!;
         var size = list.RootElement[0].GetProperty("size").GetInt64();
