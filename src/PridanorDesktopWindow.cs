@@ -30,7 +30,7 @@ sealed class PridanorDesktopWindow : Form
             // Windows may reject them, and the return value is ignored so the window still opens.
             DwmSetWindowAttribute(Handle, 20, ref dark, sizeof(int));
             DwmSetWindowAttribute(Handle, 35, ref black, sizeof(int));
-            DwmSetWindowAttribute(Handle, 36, ref border, sizeof(int));
+            DwmSetWindowAttribute(Handle, 34, ref border, sizeof(int));
         }
         catch (DllNotFoundException) { }
         catch (EntryPointNotFoundException) { }

@@ -61,11 +61,11 @@ namespace SelleLia
         {
             // A blank or "NONE" request matches any row that has a game, but never a "NONE" row.
             // Otherwise the match is case-insensitive and works in either direction, so "Foo" and
-            // "Foo Deluxe" match each other.
+            // "Foo Deluxe" match each other; a row with no game is never part of a named one.
             if (string.IsNullOrWhiteSpace(requested) || requested == "NONE") return actual != "NONE";
             return string.Equals(actual, requested, StringComparison.OrdinalIgnoreCase)
                 || actual.IndexOf(requested, StringComparison.OrdinalIgnoreCase) >= 0
-                || requested.IndexOf(actual, StringComparison.OrdinalIgnoreCase) >= 0;
+                || !string.IsNullOrWhiteSpace(actual) && requested.IndexOf(actual, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static PerformancePoint Performance(string line)

@@ -41,6 +41,9 @@ internal sealed class PridanorProcessNetworkMonitor : IDisposable
             session.Source.Kernel.UdpIpRecv += data => Record(data.ProcessID, data.size, true);
             session.Source.Kernel.UdpIpSend += data => Record(data.ProcessID, data.size, false);
             Status = "MEASURING";
+            // A Dispose that ran before the session existed could not stop it, so it is stopped
+            // here by the finally block instead of being processed.
+            if (stopping) return;
             // Blocks this thread until the session stops, so the finally block runs only on
             // shutdown or failure.
             session.Source.Process();
@@ -77,8 +80,8 @@ internal sealed class PridanorProcessNetworkMonitor : IDisposable
             if (!current.TryGetValue(pid, out var usage)) current[pid] = usage = new Usage();
             if (received) usage.Received += bytes; else usage.Sent += bytes;
             usage.LastSeen = DateTime.UtcNow;
-            // The name is resolved once, on the first packet seen for a PID. The names map is
-            // never pruned, so a reused PID keeps the earlier name.
+            // The name is resolved once, on the first packet seen for a PID. TopProcess forgets the
+            // names of PIDs that went quiet, so a reused PID gets its new process's name.
             if (!names.ContainsKey(pid)) names[pid] = ProcessName(pid);
         }
     }
@@ -114,6 +117,7 @@ internal sealed class PridanorProcessNetworkMonitor : IDisposable
                 .Select(x => new { Pid = x.Key, Usage = x.Value, Total = x.Value.Received + x.Value.Sent })
                 .OrderByDescending(x => x.Total)
                 .ToList();
+            foreach (var pid in names.Keys.Where(pid => !current.ContainsKey(pid)).ToList()) names.Remove(pid);
             current.Clear();
             if (ranked.Count == 0)
                 return Status == "ADMIN REQUIRED" ? "Process tracking needs administrator access" : "No process traffic detected";
